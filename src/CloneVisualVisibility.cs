@@ -11,7 +11,7 @@ namespace FanRunnerTestClone
         /// <summary>
         /// Starts empty so IsVisibleToCamera returns false before Initialize.
         /// </summary>
-        private Renderer[] _renderers = Array.Empty<Renderer>();
+        [SerializeField] private Renderer[] _renderers = Array.Empty<Renderer>();
 
         public void Initialize(Renderer[] renderers)
         {

@@ -5,10 +5,10 @@ namespace FanRunnerTestClone
     /// <summary>Keeps a box collider aligned with a box given in a source transform's local space.</summary>
     internal sealed class VisualDamageHitboxFollower : MonoBehaviour
     {
-        private Transform _source;
-        private Vector3 _localCenter;
-        private Vector3 _localSize;
-        private BoxCollider _box;
+        [SerializeField] private Transform _source;
+        [SerializeField] private Vector3 _localCenter;
+        [SerializeField] private Vector3 _localSize;
+        [SerializeField] private BoxCollider _box;
 
         public void Initialize(Transform source, Vector3 localCenter, Vector3 localSize, BoxCollider box)
         {
