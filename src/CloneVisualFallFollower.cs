@@ -110,8 +110,9 @@ namespace FanRunnerTestClone
             // extents can exceed the true body.
             Bounds localBody = WorldBoundsToLocal(worldBody, transform);
             // Floored at 0.05 so the lying-height offsets stay positive.
-            _modelHalfHeight = Mathf.Max(0.05f, localBody.extents.y);
-            _modelHalfDepth = Mathf.Max(0.05f, localBody.extents.z);
+            // Scaled back to world units, since the model itself is scaled to the Runner's height.
+            _modelHalfHeight = Mathf.Max(0.05f, localBody.extents.y * Mathf.Abs(transform.lossyScale.y));
+            _modelHalfDepth = Mathf.Max(0.05f, localBody.extents.z * Mathf.Abs(transform.lossyScale.z));
 
             // Only a parameterless IsStunned is used. If it is absent, stun falls back to the
             // state name.
@@ -185,7 +186,7 @@ namespace FanRunnerTestClone
                     targetWorldCenter = uprightCenter;
                 }
                 // Origin placed so the rotated pivot lands on the target centre.
-                Vector3 targetPosition = targetWorldCenter - targetRotation * _modelLocalPivot;
+                Vector3 targetPosition = targetWorldCenter - targetRotation * Vector3.Scale(_modelLocalPivot, transform.lossyScale);
                 // The blend factor scales with frame time and is clamped to 1, so a long frame
                 // snaps straight to the target.
                 float t = Mathf.Clamp01(Time.deltaTime * FallFollowSpeed);
