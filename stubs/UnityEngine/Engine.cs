@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Space = 32,
         F1 = 282,
         F2 = 283,
         F3 = 284,
@@ -30,20 +29,17 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime => time;
         public static float deltaTime { get; private set; }
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float delta)
         {
             deltaTime = delta;
             time += delta;
-            frameCount++;
         }
 
         internal static void Reset()
         {
             time = 0f;
             deltaTime = 0f;
-            frameCount = 0;
         }
     }
 
@@ -144,7 +140,6 @@ namespace UnityEngine.AI
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
         internal static readonly List<Bounds> s_surfaces = new List<Bounds>();
 
         /// <summary>

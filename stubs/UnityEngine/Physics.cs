@@ -57,7 +57,6 @@ namespace UnityEngine
     public sealed class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public Vector3 velocity { get; set; }
     }
 
     public static class Physics

@@ -35,7 +35,6 @@ namespace UnityEngine
 
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
-        public bool isDynamic { get; private set; }
 
         // As in Unity, the getters hand out copies.
         public Vector3[] vertices
@@ -74,7 +73,10 @@ namespace UnityEngine
             }
         }
 
-        public void MarkDynamic() => isDynamic = true;
+        // Only a hint for the GPU upload; nothing is drawn here.
+        public void MarkDynamic()
+        {
+        }
 
         public void RecalculateBounds()
         {
@@ -90,7 +92,7 @@ namespace UnityEngine
 
         internal Mesh Copy()
         {
-            return new Mesh { name = name + "(Clone)", indexFormat = indexFormat, _vertices = _vertices, _normals = _normals, _uv = _uv, _triangles = _triangles, bounds = bounds, isDynamic = isDynamic };
+            return new Mesh { name = name + "(Clone)", indexFormat = indexFormat, _vertices = _vertices, _normals = _normals, _uv = _uv, _triangles = _triangles, bounds = bounds };
         }
 
         /// <summary>
@@ -128,12 +130,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject.activeInHierarchy && LocalMesh() != null;
-
-        public Material[] sharedMaterials
-        {
-            get { return (Material[])_materials.Clone(); }
-            set { _materials = (Material[])value.Clone(); }
-        }
 
         public Material sharedMaterial
         {
@@ -265,7 +261,6 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => shader != null && shader.m_properties.Contains(name);
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
 
         public Color GetColor(string name)
