@@ -491,7 +491,7 @@ namespace FanRunnerTestClone
             return Encoding.UTF8.GetString(bytes);
         }
 
-        private static string SafeName(string value)
+        internal static string SafeName(string value)
         {
             if (string.IsNullOrEmpty(value)) return "unnamed";
             var builder = new StringBuilder(value.Length);

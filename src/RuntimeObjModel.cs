@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Text;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
@@ -33,7 +32,8 @@ namespace FanRunnerTestClone
             {
                 foreach (ObjPart part in parts)
                 {
-                    string partName = SafeName(part.ObjectName) + "_" + SafeName(part.MaterialName);
+                    // Named by the animated parts' rule, so both models' parts read alike.
+                    string partName = BakedMeshAnimationPlayer.SafeName(part.ObjectName) + "_" + BakedMeshAnimationPlayer.SafeName(part.MaterialName);
                     // The child name keeps the object name, so sword and weapon parts stay out of
                     // the body bounds.
                     var child = new GameObject("ObjMeshPart_" + partName);
@@ -352,14 +352,6 @@ namespace FanRunnerTestClone
             if (index >= tokens.Length || !float.TryParse(tokens[index], NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 throw new InvalidDataException("Line " + lineNumber + ": expected a number after " + tokens[0] + ".");
             return value;
-        }
-
-        private static string SafeName(string value)
-        {
-            var builder = new StringBuilder(value.Length);
-            // Same rule as the animated parts: anything but letters, digits, '_' and '-' becomes '_'.
-            foreach (char ch in value) builder.Append(char.IsLetterOrDigit(ch) || ch == '_' || ch == '-' ? ch : '_');
-            return builder.Length > 0 ? builder.ToString() : "unnamed";
         }
 
         /// One mesh per OBJ object and material; corners shared by faces become one vertex.

@@ -6,14 +6,6 @@ namespace FanRunnerTestClone.Tests
 {
     public class CloneBehaviourTests
     {
-        private static EnemyRunner SpawnClone(GameHost host)
-        {
-            host.Play(0.1f);
-            host.Press(KeyCode.F7);
-            host.Play(0.04f);
-            return GameHost.Clones().Last().GetComponentInChildren<EnemyRunner>();
-        }
-
         private static Transform Model(EnemyRunner runner)
         {
             return runner.GetComponentInChildren<CloneVisualFallFollower>(true).transform;
@@ -52,7 +44,7 @@ namespace FanRunnerTestClone.Tests
         {
             using (var host = new GameHost())
             {
-                EnemyRunner runner = SpawnClone(host);
+                EnemyRunner runner = host.SpawnClone();
                 Transform model = Model(runner);
                 runner.UpdateState(EnemyRunner.State.Sneak);
                 model.gameObject.SetActive(false);
@@ -69,7 +61,7 @@ namespace FanRunnerTestClone.Tests
         {
             using (var host = new GameHost())
             {
-                EnemyRunner runner = SpawnClone(host);
+                EnemyRunner runner = host.SpawnClone();
                 PlayerAvatar.instance.transform.position = new Vector3(0f, 0f, -20f);
                 Box(new Vector3(0f, 2f, -2.75f), new Vector3(10f, 4f, 0.5f));
                 runner.UpdateState(EnemyRunner.State.AttackPlayerOver);
@@ -90,7 +82,7 @@ namespace FanRunnerTestClone.Tests
         {
             using (var host = new GameHost())
             {
-                EnemyRunner runner = SpawnClone(host);
+                EnemyRunner runner = host.SpawnClone();
                 Transform model = Model(runner);
                 Vector3 uprightLocal = model.localPosition;
                 runner.enemy.Stun(10f);
@@ -128,7 +120,7 @@ namespace FanRunnerTestClone.Tests
         {
             using (var host = new GameHost())
             {
-                EnemyRunner runner = SpawnClone(host);
+                EnemyRunner runner = host.SpawnClone();
                 Transform model = Model(runner);
                 Tilt(runner, 13.5f);
                 host.Play(0.1f);
@@ -150,11 +142,9 @@ namespace FanRunnerTestClone.Tests
         {
             using (var host = new GameHost())
             {
-                EnemyRunner dying = SpawnClone(host);
-                host.Play(0.8f);
-                EnemyRunner runnerDespawn = SpawnClone(host);
-                host.Play(0.8f);
-                EnemyRunner enemyDespawn = SpawnClone(host);
+                EnemyRunner dying = host.SpawnClone();
+                EnemyRunner runnerDespawn = host.SpawnClone();
+                EnemyRunner enemyDespawn = host.SpawnClone();
                 Transform proxy = Proxy(dying).transform;
 
                 dying.OnDeath();
@@ -174,7 +164,7 @@ namespace FanRunnerTestClone.Tests
         {
             using (var host = new GameHost())
             {
-                EnemyRunner runner = SpawnClone(host);
+                EnemyRunner runner = host.SpawnClone();
                 Transform model = Model(runner);
                 BoxCollider proxy = Proxy(runner);
                 Assert.True(proxy.isTrigger);

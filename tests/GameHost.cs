@@ -55,6 +55,31 @@ namespace FanRunnerTestClone.Tests
         }
 
         /// <summary>
+        /// Presses the spawn key once the clone is prepared and plays past the key's cooldown; returns the new clone's Runner.
+        /// </summary>
+        public EnemyRunner SpawnClone()
+        {
+            Play(0.1f);
+            Press(KeyCode.F7);
+            Play(0.8f);
+            List<EnemyParent> clones = Clones();
+            return clones[clones.Count - 1].GetComponentInChildren<EnemyRunner>();
+        }
+
+        /// <summary>
+        /// What the plugin, the engine and the game print to the console while the action runs.
+        /// </summary>
+        public static string Captured(Action action)
+        {
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { action(); }
+            finally { Console.SetOut(console); }
+            return log.ToString();
+        }
+
+        /// <summary>
         /// The clones spawned in the loaded scenes (the prepared copy in its inactive holder is not among them).
         /// </summary>
         public static List<EnemyParent> Clones()

@@ -33,20 +33,6 @@ namespace FanRunnerTestClone.Tests
             }
         }
 
-        private static List<EnemyRunner> SpawnClones(GameHost host, int count)
-        {
-            host.Play(0.1f);
-            for (int i = 0; i < count; i++)
-            {
-                host.Press(KeyCode.F7);
-                host.Play(0.8f);
-            }
-            var runners = new List<EnemyRunner>();
-            foreach (EnemyParent clone in GameHost.Clones()) runners.Add(clone.GetComponentInChildren<EnemyRunner>());
-            Assert.Equal(count, runners.Count);
-            return runners;
-        }
-
         private static Renderer Part(EnemyRunner runner, string model, string part)
         {
             return runner.transform.Find(model).Find(part).GetComponent<Renderer>();
@@ -127,7 +113,7 @@ namespace FanRunnerTestClone.Tests
         {
             using (var host = new GameHost())
             {
-                EnemyRunner runner = SpawnClones(host, 1)[0];
+                EnemyRunner runner = host.SpawnClone();
                 Transform model = runner.transform.Find(Baked);
                 Bounds body = Part(runner, Baked, "AnimatedMeshPart_0_body_skin").bounds;
                 Assert.NotNull(model.Find("AnimatedMeshPart_1_sword_sword"));
@@ -146,7 +132,8 @@ namespace FanRunnerTestClone.Tests
         {
             using (var host = new GameHost())
             {
-                List<EnemyRunner> runners = SpawnClones(host, 2);
+                var runners = new List<EnemyRunner> { host.SpawnClone(), host.SpawnClone() };
+                Assert.Equal(2, GameHost.Clones().Count);
                 EnemyRunner runner = runners[0];
                 MeshFilter sword = SwordOf(runner), other = SwordOf(runners[1]);
                 Assert.NotSame(sword.sharedMesh, other.sharedMesh);
@@ -188,7 +175,8 @@ namespace FanRunnerTestClone.Tests
         {
             using (var host = new GameHost())
             {
-                List<EnemyRunner> runners = SpawnClones(host, 2);
+                var runners = new List<EnemyRunner> { host.SpawnClone(), host.SpawnClone() };
+                Assert.Equal(2, GameHost.Clones().Count);
                 runners[1].GetComponentInChildren<EnemyRunnerAnim>().SfxAttackSlash();
                 host.Play(0.1f);
                 Assert.Equal(-0.2f, Sword(SwordOf(runners[1])), 3);
@@ -208,7 +196,7 @@ namespace FanRunnerTestClone.Tests
             {
                 using (var host = new GameHost())
                 {
-                    EnemyRunner runner = SpawnClones(host, 1)[0];
+                    EnemyRunner runner = host.SpawnClone();
                     Renderer body = runner.transform.Find("Body").GetComponent<MeshRenderer>();
                     Assert.Null(runner.transform.Find(Baked));
                     if (objMissing)
@@ -236,26 +224,16 @@ namespace FanRunnerTestClone.Tests
         [InlineData("duplicate", "Duplicate animation clip: MC_Run")]
         public void RefusedAnimationCacheLeavesObjModel(string fault, string reason)
         {
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try
+            string log = GameHost.Captured(() => WithAssets(() =>
             {
-                WithAssets(() =>
+                using (var host = new GameHost())
                 {
-                    using (var host = new GameHost())
-                    {
-                        EnemyRunner runner = SpawnClones(host, 1)[0];
-                        Assert.Null(runner.transform.Find(Baked));
-                        Assert.NotNull(Part(runner, Static, "ObjMeshPart_body_skin"));
-                    }
-                }, ("runner_animations.bin", Cache(fault)));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.Contains(reason, log.ToString());
+                    EnemyRunner runner = host.SpawnClone();
+                    Assert.Null(runner.transform.Find(Baked));
+                    Assert.NotNull(Part(runner, Static, "ObjMeshPart_body_skin"));
+                }
+            }, ("runner_animations.bin", Cache(fault))));
+            Assert.Contains(reason, log);
         }
 
         [Fact]

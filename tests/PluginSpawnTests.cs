@@ -15,16 +15,6 @@ namespace FanRunnerTestClone.Tests
         private const string HarmonyId = "fenbeza.REPO.RunnerTestClone.movementfix";
         private static readonly Color Green = new Color(0.35f, 1f, 0.35f);
 
-        private static string Captured(Action action)
-        {
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { action(); }
-            finally { Console.SetOut(console); }
-            return log.ToString();
-        }
-
         private static void AssertPose(EnemyParent clone, Vector3 position, Vector3 facing)
         {
             Assert.True(Vector3.Distance(position, clone.transform.position) < 0.001f, "at " + clone.transform.position);
@@ -118,7 +108,7 @@ namespace FanRunnerTestClone.Tests
                 GameObject runner = entry.Prefab;
                 GameWorld.EnemySetups.Clear();
                 host.Play(0.1f);
-                string log = Captured(() => host.Press(KeyCode.F7));
+                string log = GameHost.Captured(() => host.Press(KeyCode.F7));
                 Assert.Contains("not ready", log);
                 Assert.Empty(GameHost.Clones());
                 Assert.True(Prefab() == null);
@@ -177,7 +167,7 @@ namespace FanRunnerTestClone.Tests
             using (var host = new GameHost())
             {
                 GameWorld.IsJoinedClient = true;
-                string log = Captured(() =>
+                string log = GameHost.Captured(() =>
                 {
                     host.Play(0.1f);
                     host.Press(KeyCode.F7);
