@@ -1214,7 +1214,7 @@ namespace FanRunnerTestClone
                 if (renderer == null) continue;
                 if (!(renderer is MeshRenderer || renderer is SkinnedMeshRenderer)) continue;
 
-                Bounds candidate = renderer.bounds;
+                Bounds candidate = GetMeshWorldBounds(renderer);
                 if (candidate.size.sqrMagnitude < 0.000001f) continue;
 
                 if (!found)
@@ -1228,6 +1228,22 @@ namespace FanRunnerTestClone
                 }
             }
             return found;
+        }
+
+        /// Renderer.bounds is empty while its object is inactive, as the clone under the inactive
+        /// prefab holder is, so the box is taken around the corners of the mesh's own bounds.
+        private static Bounds GetMeshWorldBounds(Renderer renderer)
+        {
+            SkinnedMeshRenderer skinned = renderer as SkinnedMeshRenderer;
+            MeshFilter filter = renderer.GetComponent<MeshFilter>();
+            Mesh mesh = skinned != null ? skinned.sharedMesh : filter != null ? filter.sharedMesh : null;
+            if (mesh == null) return new Bounds(renderer.transform.position, Vector3.zero);
+            Vector3 min = mesh.bounds.min;
+            Vector3 max = mesh.bounds.max;
+            Bounds worldBounds = new Bounds(renderer.transform.TransformPoint(min), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+                worldBounds.Encapsulate(renderer.transform.TransformPoint(new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z)));
+            return worldBounds;
         }
 
         /// Same renderer bound, but excluding objects named like a sword or weapon, so the visual is
@@ -1248,7 +1264,7 @@ namespace FanRunnerTestClone
                 if (rendererName.IndexOf("sword", StringComparison.OrdinalIgnoreCase) >= 0 || rendererName.IndexOf("weapon", StringComparison.OrdinalIgnoreCase) >= 0)
                     continue;
 
-                Bounds candidate = candidateRenderer.bounds;
+                Bounds candidate = GetMeshWorldBounds(candidateRenderer);
                 if (candidate.size.sqrMagnitude < 0.000001f) continue;
 
                 if (!found)

@@ -166,12 +166,13 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// The world box around the eight corners of the mesh's box.
+        /// The world box around the eight corners of the mesh's box; as in Unity, empty on an inactive object.
         /// </summary>
         public Bounds bounds
         {
             get
             {
+                if (!gameObject.activeInHierarchy) return new Bounds(Vector3.zero, Vector3.zero);
                 Mesh mesh = LocalMesh();
                 if (mesh == null) return new Bounds(transform.position, Vector3.zero);
                 Bounds local = mesh.bounds;
