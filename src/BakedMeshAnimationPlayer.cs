@@ -357,6 +357,9 @@ namespace FanRunnerTestClone
                 Mesh instanceMesh = UnityEngine.Object.Instantiate(original);
                 instanceMesh.name = original.name + "_Instance";
                 filter.sharedMesh = instanceMesh;
+                // _initialized is still set by Load only on the object Load made, whose meshes were
+                // built for it alone, so its originals are freed rather than orphaned.
+                if (_initialized) UnityEngine.Object.Destroy(original);
                 part.Mesh = instanceMesh;
                 part.BlendVertices = new Vector3[part.UVs.Length];
                 part.BlendNormals = new Vector3[part.UVs.Length];

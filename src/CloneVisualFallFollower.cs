@@ -170,7 +170,9 @@ namespace FanRunnerTestClone
                     // Stunned but upright: a made-up pose tipped 82° about the model's X axis.
                     targetRotation = _runnerTransform.rotation * _uprightLocalRotation
                                    * Quaternion.Euler(82.0f, 0.0f, 0.0f); // tip over forward about X
-                    Vector3 uprightCenter = _runnerTransform.TransformPoint(_uprightLocalPosition);
+                    // The upright body's bounds centre: the model origin plus its scaled pivot.
+                    Vector3 uprightCenter = _runnerTransform.TransformPoint(_uprightLocalPosition)
+                                          + _runnerTransform.rotation * _uprightLocalRotation * Vector3.Scale(_modelLocalPivot, transform.lossyScale);
                     if (_feetTransform != null)
                     {
                         // Lying down, half the body depth is the centre's height. Example: feet at

@@ -134,8 +134,9 @@ namespace FanRunnerTestClone
         {
             if (_hidden) return;
             _hidden = true;
-            // A zero id means the visual was never bound, so there is nothing to remove.
-            if (_runnerId != 0) ByRunnerId.Remove(_runnerId);
+            // A zero id means the visual was never bound, so there is nothing to remove. Only this
+            // visual's own entry goes; a newer visual that replaced it keeps its registration.
+            if (_runnerId != 0) ((ICollection<KeyValuePair<int, CloneVisualLifetime>>)ByRunnerId).Remove(new KeyValuePair<int, CloneVisualLifetime>(_runnerId, this));
             // Deactivated, not destroyed, so the object stays under the Runner.
             gameObject.SetActive(false);
             Debug.Log("[RunnerTestClone] Custom Minecraft visual hidden after Runner death/despawn.");
@@ -143,7 +144,7 @@ namespace FanRunnerTestClone
 
         private void OnDestroy()
         {
-            if (_runnerId != 0) ByRunnerId.Remove(_runnerId);
+            if (_runnerId != 0) ((ICollection<KeyValuePair<int, CloneVisualLifetime>>)ByRunnerId).Remove(new KeyValuePair<int, CloneVisualLifetime>(_runnerId, this));
         }
     }
 }

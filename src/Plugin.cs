@@ -1384,12 +1384,14 @@ namespace FanRunnerTestClone
         }
 
         /// <summary>
-        /// Destroying the holder also destroys the copied prefab under it. Installed patches stay
+        /// Destroying the holder also destroys the copied prefab under it; the setup copy is
+        /// destroyed too, so retries leave none behind. Installed patches stay
         /// in place, and their attempted flags keep them from being added again.
         /// </summary>
         private void CleanupFailedBuild()
         {
             _registered = false;
+            if (_cloneSetup is Object) Destroy((Object)_cloneSetup);
             _cloneSetup = null;
             _spawnEnemyMethod = null;
             if (_prefabHolder != null) Destroy(_prefabHolder);
