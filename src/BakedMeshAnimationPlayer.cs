@@ -292,7 +292,7 @@ namespace FanRunnerTestClone
 
                 // Extra bytes after the last clip only produce a warning.
                 if (stream.Position != stream.Length)
-                    Debug.LogWarning("[RunnerTestClone] Animation cache has " + (stream.Length - stream.Position).ToString() + " unused trailing bytes.");
+                    Debug.LogWarning("[RunnerTestClone] Animation cache has " + (stream.Length - stream.Position) + " unused trailing bytes.");
             }
 
             if (!_clips.ContainsKey("MC_Walk") || !_clips.ContainsKey("MC_Run") || !_clips.ContainsKey("MC_Attack"))

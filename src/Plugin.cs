@@ -142,8 +142,8 @@ namespace FanRunnerTestClone
             Quaternion spawnRotation;
             if (!TryFindAutomaticSpawnPoint(player, out spawnPosition, out spawnRotation))
             {
-                // With the shown TryFindAutomaticSpawnPoint this branch is reached only when
-                // player is null, because every other path returns true.
+                // TryFindAutomaticSpawnPoint returns false only for a null player; every other
+                // path returns true.
                 _autoSpawnNotBefore = Time.unscaledTime + 3f;
                 Logger.LogWarning("Automatic clone spawn point is not ready yet; retrying after the level navigation is available.");
                 return;
@@ -216,7 +216,7 @@ namespace FanRunnerTestClone
                     Type valueType = value.GetType();
                     if (valueType.IsPrimitive || value is string || valueType.IsEnum)
                     {
-                        scenePart += "|" + levelMembers[i] + "=" + (value != null ? value.ToString() : null);
+                        scenePart += "|" + levelMembers[i] + "=" + value;
                         break;
                     }
                 }
@@ -592,7 +592,7 @@ namespace FanRunnerTestClone
                 {
                     var animationPlayer = modelObject.GetComponent<BakedMeshAnimationPlayer>();
                     Type runnerType = FindLoadedType("EnemyRunner");
-                    Component runnerComponent = runnerType != null ? ((Component)visualFollowTransform).GetComponent(runnerType) : null;
+                    Component runnerComponent = runnerType != null ? visualFollowTransform.GetComponent(runnerType) : null;
                     animationPlayer.BindRunner(runnerComponent);
                     Logger.LogInfo("Loaded baked MC_Walk, MC_Run and MC_Attack animation cache. Locomotion follows Runner states; the slash event starts MC_Attack.");
                 }
@@ -643,7 +643,6 @@ namespace FanRunnerTestClone
                 // 2.0. The bounds are measured again after scaling.
                 if (foundOriginalBounds && foundModelBounds && modelBounds.size.y > 0.001f)
                 {
-                    // Scale the model uniformly to the original Runner's height.
                     float heightScale = Mathf.Clamp(originalBounds.size.y / modelBounds.size.y, 0.05f, 20f);
                     modelObject.transform.localScale = Vector3.one * heightScale;
                     foundModelBounds = TryGetVisualBodyRendererBounds(visualRenderers, out modelBounds);
@@ -1026,7 +1025,6 @@ namespace FanRunnerTestClone
                 // or unrotated.
                 Bounds localProxyBounds = ConvertWorldBoundsToLocal(worldBounds, visualFollowTransform);
 
-                // Make the body damage proxy a child of the Enemy component, not the scaled Minecraft visual.
                 GameObject proxy = new GameObject("Fan_RunnerTestClone_VisualDamageProxy");
                 // The proxy is parented under the Enemy component, not the scaled visual, so its
                 // collider scale is independent of the model. The follower moves and sizes it from
