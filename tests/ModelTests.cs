@@ -53,12 +53,12 @@ namespace FanRunnerTestClone.Tests
         }
 
         // The sword's x offset from its rest pose (OBJ x 0.46, mirrored), in the model's own space.
-        private static float Sword(MeshFilter sword)
+        private static float SwordOffset(MeshFilter sword)
         {
             return sword.sharedMesh.bounds.min.x + 0.46f;
         }
 
-        private static void Str(BinaryWriter writer, string text)
+        private static void WriteString(BinaryWriter writer, string text)
         {
             writer.Write(text.Length);
             writer.Write(Encoding.ASCII.GetBytes(text));
@@ -72,8 +72,8 @@ namespace FanRunnerTestClone.Tests
             writer.Write(Encoding.ASCII.GetBytes(fault == "header" ? "FANIM002" : "FANIM001"));
             writer.Write(fault == "version" ? 2 : 1);
             writer.Write(fault == "count" ? 0 : 1);
-            Str(writer, "body");
-            Str(writer, "skin");
+            WriteString(writer, "body");
+            WriteString(writer, "skin");
             writer.Write(3);
             writer.Write(3);
             for (int i = 0; i < 6; i++) writer.Write(0f);
@@ -83,7 +83,7 @@ namespace FanRunnerTestClone.Tests
             writer.Write(clips.Length);
             foreach (string clip in clips)
             {
-                Str(writer, clip);
+                WriteString(writer, clip);
                 writer.Write(8f);
                 writer.Write(2);
                 writer.Write(2);
@@ -95,7 +95,7 @@ namespace FanRunnerTestClone.Tests
 
         private static GameObject LoadObj(string obj, string mtl, List<string> warnings)
         {
-            string directory = Directory.CreateTempSubdirectory("t2obj").FullName;
+            string directory = Directory.CreateTempSubdirectory("objtest").FullName;
             File.WriteAllText(Path.Combine(directory, "m.obj"), obj);
             if (mtl != null) File.WriteAllText(Path.Combine(directory, "m.mtl"), mtl);
             try
@@ -141,32 +141,32 @@ namespace FanRunnerTestClone.Tests
                 Assert.NotSame(Part(runner, Baked, body).GetComponent<MeshFilter>().sharedMesh, Part(runners[1], Baked, body).GetComponent<MeshFilter>().sharedMesh);
                 // 8 fps at 0.02 s a frame: 0.16 of a clip frame per engine frame; the sword moves
                 // -0.02 (walk), -0.1 (run) or -0.25 (attack) per clip frame.
-                Assert.Equal(0f, Sword(sword), 3);
+                Assert.Equal(0f, SwordOffset(sword), 3);
                 for (int i = 0; i < 10; i++)
                 {
                     runner.transform.position += Vector3.right * 0.02f;
                     EngineHost.Frame(0.02f);
                 }
-                Assert.Equal(-0.032f, Sword(sword), 3);
+                Assert.Equal(-0.032f, SwordOffset(sword), 3);
                 host.Play(0.2f);
-                Assert.Equal(0f, Sword(sword), 3);
+                Assert.Equal(0f, SwordOffset(sword), 3);
                 runner.currentState = EnemyRunner.State.AttackPlayer;
                 host.Play(0.2f);
-                Assert.Equal(-0.16f, Sword(sword), 3);
+                Assert.Equal(-0.16f, SwordOffset(sword), 3);
                 runner.currentState = EnemyRunner.State.Roam;
                 host.Play(0.2f);
-                Assert.Equal(-0.032f, Sword(sword), 3);
+                Assert.Equal(-0.032f, SwordOffset(sword), 3);
                 runner.enemy.Stun(0.4f);
                 host.Play(0.2f);
-                Assert.Equal(-0.032f, Sword(sword), 3);
+                Assert.Equal(-0.032f, SwordOffset(sword), 3);
                 host.Play(0.3f);
                 runner.currentState = EnemyRunner.State.AttackPlayer;
                 sword.GetComponentInParent<BakedMeshAnimationPlayer>().PlayAttack();
                 host.Play(0.26f);
-                Assert.Equal(-0.5f, Sword(sword), 3);
+                Assert.Equal(-0.5f, SwordOffset(sword), 3);
                 host.Play(0.2f);
-                Assert.Equal(-0.16f, Sword(sword), 3);
-                Assert.Equal(0f, Sword(other), 3);
+                Assert.Equal(-0.16f, SwordOffset(sword), 3);
+                Assert.Equal(0f, SwordOffset(other), 3);
             }
         }
 
@@ -179,8 +179,8 @@ namespace FanRunnerTestClone.Tests
                 Assert.Equal(2, GameHost.Clones().Count);
                 runners[1].GetComponentInChildren<EnemyRunnerAnim>().SfxAttackSlash();
                 host.Play(0.1f);
-                Assert.Equal(-0.2f, Sword(SwordOf(runners[1])), 3);
-                Assert.Equal(0f, Sword(SwordOf(runners[0])), 3);
+                Assert.Equal(-0.2f, SwordOffset(SwordOf(runners[1])), 3);
+                Assert.Equal(0f, SwordOffset(SwordOf(runners[0])), 3);
             }
         }
 
